@@ -60,13 +60,19 @@ namespace e1_ai_documentsprocessing
         public static void ExecuteResultCmd(PluginRequest1 request, IPluginHost host, string cmd, string result, string response, DataRow row = null)
         {
             var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            // The later entry replaces the earlier one, its name's spelling too (@Result, @result).
+            void Set(string name, object value)
+            {
+                parameters.Remove(name);
+                parameters[name] = value;
+            }
             foreach (var p in request.Params.Params)
-                parameters[p.ParName] = p.Val;
+                Set(p.ParName, p.Val);
             if (row != null)
                 foreach (DataColumn col in row.Table.Columns)
-                    parameters[col.ColumnName.StartsWith("@") ? col.ColumnName : "@" + col.ColumnName] = row[col];
-            parameters["@result"] = result;
-            parameters["@response"] = response;
+                    Set(col.ColumnName.StartsWith("@") ? col.ColumnName : "@" + col.ColumnName, row[col]);
+            Set("@result", result);
+            Set("@response", response);
             host.SQLData.ExecuteCommand(enSQLConnectionType.Application, cmd, parameters);
         }
 
