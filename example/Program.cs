@@ -30,7 +30,7 @@ public static class Program
             }
 
             var model = models.FirstOrDefault(m => m.SysName == args[0])?.PluginGIDModel ?? Guid.Parse(args[0]);
-            var request = new PluginRequest1 { PluginGIDModel = model, Params = new ParamsObject1() };
+            var request = new PluginRequest1 { PluginGIDModel = model };
             var csv = args.Length > 1 && !args[1].StartsWith("@") && !args[1].StartsWith("__") ? args[1] : null;
             foreach (var arg in args.Skip(csv == null ? 1 : 2))
             {

@@ -59,7 +59,7 @@ namespace ERPIO.AppSDK.Host
         {
             var cmd = con.CreateCommand();
             cmd.CommandText = sql;
-            foreach (var p in parameters ?? new Dictionary<string, object>())
+            foreach (var p in parameters)
                 cmd.Parameters.AddWithValue(p.Key, p.Value ?? DBNull.Value);
             return cmd;
         }
