@@ -440,14 +440,14 @@ public static class ProviderAI
             throw ex;
         }
 
-        if (System.IO.File.Exists(str))
+        if (System.IO.File.Exists(str) && Tools.IsInsideCurrentFolder(str))
         {
             Log.WriteLog("ResolveImage", Log.MessageType.INFO, $"Image type: file path, path={str}", host, request);
             var bytes = System.IO.File.ReadAllBytes(str);
             return Convert.ToBase64String(bytes);
         }
 
-        var argEx = new ArgumentException($"Cannot resolve image: unrecognized format. Provide base64, byte[], or a valid file path. Value: {str}");
+        var argEx = new ArgumentException($"Cannot resolve image: unrecognized format. Provide base64, byte[], or a valid file path inside the current folder. Value: {str}");
         Log.WriteLog("ResolveImage", Log.MessageType.ERROR, argEx.Message, host, request);
         throw argEx;
     }
@@ -525,8 +525,9 @@ public static class ProviderAI
 
     /// <summary>
     /// Resolve parâmetro string: request → configuração salva (url, modelo, chave).
+    /// A chave salva só vale quando a url usada (url, ou a do request) é a url salva.
     /// </summary>
-    private static string? ResolveParamString(PluginRequest1 request, string paramName)
+    private static string? ResolveParamString(PluginRequest1 request, string paramName, string? url = null)
     {
         var val = Tools.GetParamByNameFromRequestAsString(request, paramName);
         if (!string.IsNullOrWhiteSpace(val))
@@ -537,7 +538,7 @@ public static class ProviderAI
             var config = AiConfig.Load();
             if (paramName == ParamUrl) return config.Url;
             if (paramName == ParamModel) return config.Model;
-            if (paramName == ParamApiKey) return config.ApiKey;
+            if (paramName == ParamApiKey) return (url ?? ResolveParamString(request, ParamUrl)) == config.Url ? config.ApiKey : val;
         }
 
         return val;
@@ -573,7 +574,7 @@ public static class ProviderAI
             }
         }
 
-        var reqVal = ResolveParamString(request, paramName);
+        var reqVal = ResolveParamString(request, paramName, paramName == ParamApiKey ? ResolveRowParam(request, row, ParamUrl) : null);
         if (!string.IsNullOrWhiteSpace(reqVal)) return reqVal;
 
         return null;

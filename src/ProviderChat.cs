@@ -366,9 +366,10 @@ namespace e1_ai_documentsprocessing
 
         /// <summary>
         /// Request value first; only Url, Model and ApiKey fall back to ai_config.json, reloaded on
-        /// every call. Returns null or whitespace for others left unset.
+        /// every call. The saved ApiKey is used only when the URL in use (url, else the request's)
+        /// is the saved Url. Returns null or whitespace for others left unset.
         /// </summary>
-        private static string ResolveParamString(PluginRequest1 request, string paramName)
+        private static string ResolveParamString(PluginRequest1 request, string paramName, string url = null)
         {
             var val = Tools.GetParamByNameFromRequestAsString(request, paramName);
             if (!string.IsNullOrWhiteSpace(val))
@@ -379,7 +380,7 @@ namespace e1_ai_documentsprocessing
                 var config = AiConfig.Load();
                 if (paramName == ParamUrl) return config.Url;
                 if (paramName == ParamModel) return config.Model;
-                if (paramName == ParamApiKey) return config.ApiKey;
+                if (paramName == ParamApiKey) return (url ?? ResolveParamString(request, ParamUrl)) == config.Url ? config.ApiKey : val;
             }
 
             return val;
@@ -410,7 +411,7 @@ namespace e1_ai_documentsprocessing
                     if (!string.IsNullOrWhiteSpace(val)) return val;
                 }
             }
-            var reqVal = ResolveParamString(request, paramName);
+            var reqVal = ResolveParamString(request, paramName, paramName == ParamApiKey ? ResolveRowParam(request, row, ParamUrl) : null);
             if (!string.IsNullOrWhiteSpace(reqVal)) return reqVal;
             return null;
         }

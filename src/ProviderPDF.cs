@@ -232,10 +232,10 @@ namespace e1_ai_documentsprocessing
             }
             catch (Exception ex)
             {
-                if (!string.IsNullOrWhiteSpace(resultCmd))
+                if (!string.IsNullOrWhiteSpace(errorCmd))
                 {
-                    Tools.ExecuteResultCmd(request, host, resultCmd,
-                        ex.Message, null);
+                    Tools.ExecuteResultCmd(request, host, errorCmd,
+                        ex.Message, ex.StackTrace);
                 }
                 throw;
             }
@@ -376,6 +376,7 @@ namespace e1_ai_documentsprocessing
                 }
 
                 List<Image> pageImages = new List<Image>();
+                List<Stream> pageStreams = new List<Stream>();
                 int maxWidth = 0;
                 int totalHeight = 0;
 
@@ -383,11 +384,10 @@ namespace e1_ai_documentsprocessing
                 {
                     for (int i = 0; i < pageCount; i++)
                     {
-                        Image pageImage;
-                        using (Stream imgStream = converter.Convert(i, dpi, dpi, false, false))
-                        {
-                            pageImage = Image.FromStream(imgStream);
-                        }
+                        // Image.FromStream needs its stream open for the image's lifetime.
+                        Stream imgStream = converter.Convert(i, dpi, dpi, false, false);
+                        pageStreams.Add(imgStream);
+                        Image pageImage = Image.FromStream(imgStream);
                         pageImages.Add(pageImage);
 
                         if (pageImage.Width > maxWidth)
@@ -431,6 +431,10 @@ namespace e1_ai_documentsprocessing
                     {
                         img.Dispose();
                     }
+                    foreach (var stream in pageStreams)
+                    {
+                        stream.Dispose();
+                    }
                 }
             }
         }
@@ -461,7 +465,7 @@ namespace e1_ai_documentsprocessing
                 return Convert.FromBase64String(strVal);
             }
 
-            if (File.Exists(strVal))
+            if (File.Exists(strVal) && Tools.IsInsideCurrentFolder(strVal))
             {
                 Log.WriteLog("ResolvePdfBytes", Log.MessageType.INFO,
                     $"PDF from file path={strVal}", host, request);
@@ -469,7 +473,7 @@ namespace e1_ai_documentsprocessing
             }
 
             throw new ArgumentException(
-                $"Cannot resolve PDF: provide byte[], base64, or file path. Value: {strVal}");
+                $"Cannot resolve PDF: provide byte[], base64, or file path inside the current folder. Value: {strVal}");
         }
 
         private static bool IsValidBase64(string str)
@@ -496,7 +500,7 @@ namespace e1_ai_documentsprocessing
             }
         }
 
-        private static string ResolveParamString(PluginRequest1 request, string paramName)
+        private static string ResolveParamString(PluginRequest1 request, string paramName, string url = null)
         {
             string val = Tools.GetParamByNameFromRequestAsString(request, paramName);
             if (!string.IsNullOrWhiteSpace(val))
@@ -507,7 +511,7 @@ namespace e1_ai_documentsprocessing
                 var config = AiConfig.Load();
                 if (paramName == ParamUrl) return config.Url;
                 if (paramName == ParamModel) return config.Model;
-                if (paramName == ParamApiKey) return config.ApiKey;
+                if (paramName == ParamApiKey) return (url ?? ResolveParamString(request, ParamUrl)) == config.Url ? config.ApiKey : val;
             }
 
             return val;
@@ -548,7 +552,7 @@ namespace e1_ai_documentsprocessing
                     }
                 }
             }
-            return ResolveParamString(request, paramName);
+            return ResolveParamString(request, paramName, paramName == ParamApiKey ? ResolveRowParam(request, row, ParamUrl) : null);
         }
 
         private static object ResolveRowRawParam(PluginRequest1 request, DataRow row, string paramName)

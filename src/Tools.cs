@@ -48,6 +48,16 @@ namespace e1_ai_documentsprocessing
             return bool.TryParse(Convert.ToString(val), out var parsed) ? parsed : null;
         }
 
+        /// <summary>
+        /// Whether path, taken from the current folder, stays inside that folder; a document is
+        /// read from a file path only then.
+        /// </summary>
+        public static bool IsInsideCurrentFolder(string path)
+        {
+            var folder = System.IO.Path.GetFullPath(Environment.CurrentDirectory).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+            return System.IO.Path.GetFullPath(path).StartsWith(folder, StringComparison.Ordinal);
+        }
+
         public static bool IsRequestSchemaOnly(PluginRequest1 request)
         {
             return request.Params.Params.Any(p => string.Equals(p.ParName, "__schemaonly", StringComparison.CurrentCultureIgnoreCase));

@@ -41,23 +41,37 @@ namespace e1_ai_documentsprocessing.Tests
         public void Image_request_sends_the_image_and_returns_the_reply()
         {
             var png = Png(4, 3);
+            var outside = Path.Combine(h.Folder, "photo.png");
+            File.WriteAllBytes(outside, png);
 
             var row = h.Get(ImageModel, ("@aiIpUrl", h.Url), ("@aiIpModel", "m1"), ("@aiIpPrompt", "What is it"), ("@aiIpImage", png), ("@aiIpReturnImage", "true")).Rows[0];
 
             Assert.Equal("m1: What is it [image/png 4x3]", row["Result"]);
             Assert.Contains("\"choices\"", (string)row["Response"]);
             Assert.Equal(png, (byte[])row["Image"]);
+            Assert.Throws<ArgumentException>(() => h.Get(ImageModel, ("@aiIpUrl", h.Url), ("@aiIpModel", "m1"), ("@aiIpPrompt", "What is it"), ("@aiIpImage", outside)));
         }
 
         [Fact]
         public void Pdf_request_stacks_the_pages_into_one_png()
         {
-            var row = h.Get(PdfModel, ("@aiIpUrl", h.Url), ("@aiIpModel", "m1"), ("@aiIpPrompt", "Read"), ("@aiIpImage", TwoPagePdf()),
-                ("@aiIpPdfDpi", "72"), ("@aiIpReturnImage", true)).Rows[0];
+            var name = Guid.NewGuid().ToString("N") + ".pdf";
+            File.WriteAllBytes(name, TwoPagePdf());
+            File.WriteAllBytes(Path.Combine(h.Folder, name), TwoPagePdf());
+            try
+            {
+                var row = h.Get(PdfModel, ("@aiIpUrl", h.Url), ("@aiIpModel", "m1"), ("@aiIpPrompt", "Read"), ("@aiIpImage", name),
+                    ("@aiIpPdfDpi", "72"), ("@aiIpReturnImage", true)).Rows[0];
 
-            using (var image = System.Drawing.Image.FromStream(new MemoryStream((byte[])row["Image"])))
-                Assert.Equal(new Size(200, 100 + 20 + 150), image.Size);
-            Assert.Equal("m1: Read [image/png 200x270]", row["Result"]);
+                using (var image = System.Drawing.Image.FromStream(new MemoryStream((byte[])row["Image"])))
+                    Assert.Equal(new Size(200, 100 + 20 + 150), image.Size);
+                Assert.Equal("m1: Read [image/png 200x270]", row["Result"]);
+                Assert.Throws<ArgumentException>(() => h.Get(PdfModel, ("@aiIpUrl", h.Url), ("@aiIpModel", "m1"), ("@aiIpPrompt", "Read"), ("@aiIpImage", Path.Combine(h.Folder, name))));
+            }
+            finally
+            {
+                File.Delete(name);
+            }
         }
 
         [Fact]
@@ -119,7 +133,11 @@ namespace e1_ai_documentsprocessing.Tests
 
             h.Get(ChatModel, ("@aiIpUrl", h.Url), ("@aiIpModel", "m1"), ("@aiIpPrompt", "Hi"),
                 ("@aiIpResultCmd", "INSERT INTO replies (prompt, reply) VALUES (@aiIpPrompt, @result)"));
+            Assert.ThrowsAny<Exception>(() => h.Get(PdfModel, ("@aiIpUrl", "http://127.0.0.1:1/none"), ("@aiIpModel", "m1"), ("@aiIpPrompt", "Read"), ("@aiIpImage", TwoPagePdf()),
+                ("@aiIpResultCmd", "INSERT INTO replies (prompt, reply) VALUES (@aiIpPrompt, @result)"),
+                ("@aiIpErrorCmd", "INSERT INTO replies (prompt, reply) VALUES ('error', @result)")));
 
+            Assert.Equal(new[] { "Hi", "error" }, h.Select(enSQLConnectionType.Application, "SELECT prompt FROM replies").Rows.Cast<DataRow>().Select(r => r[0]));
             Assert.Equal(new object[] { "Hi", "m1: Hi" }, h.Select(enSQLConnectionType.Application, "SELECT prompt, reply FROM replies").Rows[0].ItemArray);
         }
 

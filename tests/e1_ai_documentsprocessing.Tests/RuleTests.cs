@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -106,6 +107,18 @@ namespace e1_ai_documentsprocessing.Tests
             new AiConfig { Url = h.Url, Model = "cfg" }.Save();
             var ex = Assert.Throws<HttpRequestException>(() => h.Get(ChatModel, ("@aiIpPrompt", "Hi")));
             new AiConfig { Url = h.Url, Model = "cfg", ApiKey = "key-1" }.Save();
+            var port = FreePort();
+            using (var other = new AiServer.AiServer(port, "key-1"))
+            {
+                other.Start();
+                var otherUrl = $"http://127.0.0.1:{port}/v1/chat/completions";
+                var rows = new DataTable { Columns = { "@aiIpUrl" } };
+                rows.Rows.Add(otherUrl);
+                h.Plugin.SetLargeDataTable(Request(ChatModel, ("@aiIpPrompt", "Hi")), rows, h.Host);
+
+                Assert.Contains("401", Assert.Throws<HttpRequestException>(() => h.Get(ChatModel, ("@aiIpUrl", otherUrl), ("@aiIpPrompt", "Hi"))).Message);
+                Assert.Contains("401", (string)rows.Rows[0]["ErrorMessage"]);
+            }
 
             Assert.Contains("401", ex.Message);
             Assert.Equal("cfg: Hi", h.Get(ChatModel, ("@aiIpPrompt", "Hi")).Rows[0]["Result"]);
