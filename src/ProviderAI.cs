@@ -131,7 +131,7 @@ public static class ProviderAI
         if (!string.IsNullOrWhiteSpace(identificator))
         {
             try { RequestTracker.Insert(host, identificator); }
-            catch
+            catch when (RequestTracker.GetResult(host, identificator).Result != null)
             {
                 Log.WriteLog("GetTable", Log.MessageType.INFO, $"Identificator already inserted by another request: {identificator}", host, request);
                 return BuildResultRow("Processing", null, null);
@@ -242,6 +242,8 @@ public static class ProviderAI
         {
             try
             {
+                row["Result"] = DBNull.Value;
+                row["Response"] = DBNull.Value;
                 var url = ResolveRowParam(request, row, ParamUrl);
                 var model = ResolveRowParam(request, row, ParamModel);
                 var apiKey = ResolveRowParam(request, row, ParamApiKey);
@@ -457,11 +459,8 @@ public static class ProviderAI
     /// </summary>
     private static string DetectMimeType(object? imageVal, string base64)
     {
-        // byte[] — formato não fornece info, assume png
-        if (imageVal is byte[])
-            return "image/png";
-
-        var str = Convert.ToString(imageVal) ?? string.Empty;
+        // byte[] — sem nome nem prefixo; o tipo vem dos magic bytes abaixo
+        var str = imageVal is byte[] ? string.Empty : Convert.ToString(imageVal) ?? string.Empty;
 
         // Data URI: data:image/jpeg;base64,...
         if (str.StartsWith("data:image", StringComparison.OrdinalIgnoreCase))
@@ -655,6 +654,7 @@ public static class ProviderAI
             new EParams1() { ParName = ParamStopWhenEmpty, DType = enDataType.Boolean },
             new EParams1() { ParName = ParamIdentificator, DType = enDataType.VarChar },
             new EParams1() { ParName = ParamResultCmd, DType = enDataType.VarChar },
+            new EParams1() { ParName = ParamErrorCmd, DType = enDataType.VarChar },
         }
     };
 }

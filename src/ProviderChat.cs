@@ -132,10 +132,10 @@ namespace e1_ai_documentsprocessing
             // which is what lets only one caller start the work.
             if (!string.IsNullOrWhiteSpace(identificator))
             {
-                // Any exception here, not only a duplicate key, is reported as already inserted
-                // and answered with "Processing".
+                // Only a failure for an identificator that is stored already is answered with
+                // "Processing"; any other error reaches the caller.
                 try { RequestTracker.Insert(host, identificator); }
-                catch
+                catch when (RequestTracker.GetResult(host, identificator).Result != null)
                 {
                     Log.WriteLog(nameof(GetTable), Log.MessageType.INFO, $"Identificator already inserted by another request: {identificator}", host, request);
                     return BuildResultRow("Processing", null);
@@ -250,6 +250,9 @@ namespace e1_ai_documentsprocessing
             {
                 try
                 {
+                    // Clears the answer of an earlier run, so a failure leaves no stale one.
+                    row["Result"] = DBNull.Value;
+                    row["Response"] = DBNull.Value;
                     var url = ResolveRowParam(request, row, ParamUrl);
                     var model = ResolveRowParam(request, row, ParamModel);
                     var apiKey = ResolveRowParam(request, row, ParamApiKey);

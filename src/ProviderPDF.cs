@@ -50,7 +50,8 @@ namespace e1_ai_documentsprocessing
                 new EParams1 { ParName = ParamStopWhenEmpty, DType = enDataType.Boolean },
                 new EParams1 { ParName = ParamPdfDpi, DType = enDataType.Number },
                 new EParams1 { ParName = ParamIdentificator, DType = enDataType.String },
-                new EParams1 { ParName = ParamResultCmd, DType = enDataType.String }
+                new EParams1 { ParName = ParamResultCmd, DType = enDataType.String },
+                new EParams1 { ParName = ParamErrorCmd, DType = enDataType.String }
             }
         };
 
@@ -136,7 +137,7 @@ namespace e1_ai_documentsprocessing
                 {
                     RequestTracker.Insert(host, identificator);
                 }
-                catch
+                catch when (RequestTracker.GetResult(host, identificator).Result != null)
                 {
                     Log.WriteLog("GetTable", Log.MessageType.INFO,
                         $"Identificator already inserted by another request: {identificator}", host, request);
@@ -277,6 +278,8 @@ namespace e1_ai_documentsprocessing
             {
                 try
                 {
+                    row["Result"] = DBNull.Value;
+                    row["Response"] = DBNull.Value;
                     string url = ResolveRowParam(request, row, ParamUrl);
                     string model = ResolveRowParam(request, row, ParamModel);
                     string apiKey = ResolveRowParam(request, row, ParamApiKey);
