@@ -47,7 +47,7 @@ public static class ProviderAI
         WriteIndented = false
     };
 
-    #region RunQuery / GetTable
+    #region GetTable
 
     public static DataTable GetTable(PluginRequest1 request, IPluginHost host)
     {
@@ -361,9 +361,9 @@ public static class ProviderAI
 
             if (!response.IsSuccessStatusCode)
             {
-                var ioEx = new HttpRequestException($"AI request failed: {(int)response.StatusCode} {response.ReasonPhrase}. Body: {fullResponseJson}");
-                Log.WriteLog("ProcessImage", Log.MessageType.ERROR, ioEx.Message, host, request);
-                throw ioEx;
+                var httpEx = new HttpRequestException($"AI request failed: {(int)response.StatusCode} {response.ReasonPhrase}. Body: {fullResponseJson}");
+                Log.WriteLog("ProcessImage", Log.MessageType.ERROR, httpEx.Message, host, request);
+                throw httpEx;
             }
 
             using var doc = JsonDocument.Parse(fullResponseJson);
@@ -371,8 +371,8 @@ public static class ProviderAI
             if (root.TryGetProperty("choices", out var choices) &&
                 choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0)
             {
-                var message = choices[0];
-                if (message.TryGetProperty("message", out var msgObj) &&
+                var choice = choices[0];
+                if (choice.TryGetProperty("message", out var msgObj) &&
                     msgObj.TryGetProperty("content", out var content))
                 {
                     resultText = content.GetString() ?? string.Empty;
@@ -465,9 +465,9 @@ public static class ProviderAI
         // Data URI: data:image/jpeg;base64,...
         if (str.StartsWith("data:image", StringComparison.OrdinalIgnoreCase))
         {
-            var commaIdx = str.IndexOf(';');
-            if (commaIdx > 5)
-                return str.Substring(5, commaIdx - 5);
+            var semicolonIdx = str.IndexOf(';');
+            if (semicolonIdx > 5)
+                return str.Substring(5, semicolonIdx - 5);
         }
 
         str = str.Trim();

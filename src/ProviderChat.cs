@@ -111,21 +111,21 @@ namespace e1_ai_documentsprocessing
             // ai_config.json also lacks it.
             if (string.IsNullOrWhiteSpace(url))
             {
-                var ex0 = new ArgumentException("URL endpoint is required (@aiIpUrl)");
-                Log.WriteLog(nameof(GetTable), Log.MessageType.ERROR, ex0.Message, host, request);
-                throw ex0;
+                var argEx = new ArgumentException("URL endpoint is required (@aiIpUrl)");
+                Log.WriteLog(nameof(GetTable), Log.MessageType.ERROR, argEx.Message, host, request);
+                throw argEx;
             }
             if (string.IsNullOrWhiteSpace(model))
             {
-                var ex0 = new ArgumentException("Model identifier is required (@aiIpModel)");
-                Log.WriteLog(nameof(GetTable), Log.MessageType.ERROR, ex0.Message, host, request);
-                throw ex0;
+                var argEx = new ArgumentException("Model identifier is required (@aiIpModel)");
+                Log.WriteLog(nameof(GetTable), Log.MessageType.ERROR, argEx.Message, host, request);
+                throw argEx;
             }
             if (string.IsNullOrWhiteSpace(prompt))
             {
-                var ex0 = new ArgumentException("Prompt is required (@aiIpPrompt)");
-                Log.WriteLog(nameof(GetTable), Log.MessageType.ERROR, ex0.Message, host, request);
-                throw ex0;
+                var argEx = new ArgumentException("Prompt is required (@aiIpPrompt)");
+                Log.WriteLog(nameof(GetTable), Log.MessageType.ERROR, argEx.Message, host, request);
+                throw argEx;
             }
 
             // Tracked path: the UNIQUE identificator column makes Insert fail for a duplicate,
