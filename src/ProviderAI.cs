@@ -139,38 +139,26 @@ public static class ProviderAI
 
             Log.WriteLog("GetTable", Log.MessageType.INFO, $"Async processing started for identificator={identificator}", host, request);
 
-            var capturedHost = host;
-            var capturedUrl = url;
-            var capturedModel = model;
-            var capturedApiKey = apiKey;
-            var capturedImageBase64 = base64Image;
-            var capturedImageMime = imageMime;
-            var capturedPrompt = prompt;
-            var capturedTemperature = temperature;
-            var capturedResultCmd = resultCmd;
-            var capturedIdentificator = identificator;
-            var capturedRequest = request;
-
             var task = Task.Run(() =>
             {
                 try
                 {
                     ProcessImage(
-                        capturedUrl, capturedModel, capturedApiKey, capturedImageBase64, capturedImageMime, capturedPrompt, capturedTemperature,
-                        out var result, out var fullResponse, capturedHost, capturedRequest);
+                        url, model, apiKey, base64Image, imageMime, prompt, temperature,
+                        out var result, out var fullResponse, host, request);
 
-                    RequestTracker.Update(capturedHost, capturedIdentificator, result, fullResponse);
+                    RequestTracker.Update(host, identificator, result, fullResponse);
 
-                    if (!string.IsNullOrWhiteSpace(capturedResultCmd))
-                        Tools.ExecuteResultCmd(capturedRequest, capturedHost, capturedResultCmd, result, fullResponse);
+                    if (!string.IsNullOrWhiteSpace(resultCmd))
+                        Tools.ExecuteResultCmd(request, host, resultCmd, result, fullResponse);
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLog("GetTable", Log.MessageType.ERROR, $"Async processing error for identificator={capturedIdentificator}: {ex}", capturedHost, capturedRequest);
-                    RequestTracker.Update(capturedHost, capturedIdentificator, "Error: " + ex.Message, null);
+                    Log.WriteLog("GetTable", Log.MessageType.ERROR, $"Async processing error for identificator={identificator}: {ex}", host, request);
+                    RequestTracker.Update(host, identificator, "Error: " + ex.Message, null);
 
                     if (!string.IsNullOrWhiteSpace(errorCmd))
-                        Tools.ExecuteResultCmd(capturedRequest, capturedHost, errorCmd, ex.Message, ex.StackTrace);
+                        Tools.ExecuteResultCmd(request, host, errorCmd, ex.Message, ex.StackTrace);
                     else
                         throw;
                 }

@@ -142,35 +142,25 @@ namespace e1_ai_documentsprocessing
                 }
                 
                 Log.WriteLog(nameof(GetTable), Log.MessageType.INFO, $"Async processing started for identificator={identificator}", host, request);
-                // Copies held for the background closure, which may outlive this call.
-                var capturedHost = host;
-                var capturedUrl = url;
-                var capturedModel = model;
-                var capturedApiKey = apiKey;
-                var capturedPrompt = prompt;
-                var capturedTemperature = temperature;
-                var capturedResultCmd = resultCmd;
-                var capturedIdentificator = identificator;
-                var capturedRequest = request;
                 var bgTask = Task.Run(() =>
                 {
                     try
                     {
-                        ProcessChat(capturedUrl, capturedModel, capturedApiKey, capturedPrompt, capturedTemperature, out var bgResultText, out var bgFullResponse, capturedHost, capturedRequest);
-                        RequestTracker.Update(capturedHost, capturedIdentificator, bgResultText, bgFullResponse);
-                        if (!string.IsNullOrWhiteSpace(capturedResultCmd))
+                        ProcessChat(url, model, apiKey, prompt, temperature, out var bgResultText, out var bgFullResponse, host, request);
+                        RequestTracker.Update(host, identificator, bgResultText, bgFullResponse);
+                        if (!string.IsNullOrWhiteSpace(resultCmd))
                         {
                             // The result command runs from the background thread, possibly after
                             // GetTable has already returned "Processing".
-                            Tools.ExecuteResultCmd(capturedRequest, capturedHost, capturedResultCmd, bgResultText, bgFullResponse, null);
+                            Tools.ExecuteResultCmd(request, host, resultCmd, bgResultText, bgFullResponse, null);
                         }
                     }
                     catch (Exception bgEx)
                     {
                         // Failures are written to the tracker as "Error: ..." so later polls see
                         // them; nothing is rethrown because no caller awaits the task.
-                        Log.WriteLog(nameof(GetTable), Log.MessageType.ERROR, $"Async processing error for identificator={capturedIdentificator}: {bgEx.ToString()}", capturedHost, capturedRequest);
-                        RequestTracker.Update(capturedHost, capturedIdentificator, "Error: " + bgEx.Message, null);
+                        Log.WriteLog(nameof(GetTable), Log.MessageType.ERROR, $"Async processing error for identificator={identificator}: {bgEx.ToString()}", host, request);
+                        RequestTracker.Update(host, identificator, "Error: " + bgEx.Message, null);
                     }
                 });
                 // Waits at most 10 seconds; a faster answer is read back from the tracker and
@@ -272,8 +262,8 @@ namespace e1_ai_documentsprocessing
 
                     ProcessChat(url, model, apiKey, prompt, temperature, out string resultText, out string responseJson, host, request);
 
-                    row["Result"] = (object)resultText;
-                    row["Response"] = (object)responseJson;
+                    row["Result"] = resultText;
+                    row["Response"] = responseJson;
                     row["Image"] = DBNull.Value;
                     // Clears any error left in the row from an earlier run.
                     row["ErrorMessage"] = DBNull.Value;
@@ -443,7 +433,7 @@ namespace e1_ai_documentsprocessing
             {
                 if (raw is double d) return d;
                 if (raw is decimal dec) return (double)dec;
-                if (raw is int iv) return (double)iv;
+                if (raw is int iv) return iv;
                 // Strings are parsed with the current culture, so a decimal comma or point depends
                 // on the host's locale.
                 if (double.TryParse(Convert.ToString(raw), out var parsed)) return parsed;

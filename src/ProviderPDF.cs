@@ -147,45 +147,33 @@ namespace e1_ai_documentsprocessing
                 Log.WriteLog("GetTable", Log.MessageType.INFO,
                     $"Async processing started for identificator={identificator}", host, request);
 
-                var capturedHost = host;
-                var capturedUrl = url;
-                var capturedModel = model;
-                var capturedApiKey = apiKey;
-                var capturedPdfBytes = pdfBytes;
-                var capturedPrompt = prompt;
-                var capturedTemperature = temperature;
-                var capturedDpi = (float)dpi;
-                var capturedResultCmd = resultCmd;
-                var capturedIdentificator = identificator;
-                var capturedRequest = request;
-
                 var task = System.Threading.Tasks.Task.Run(() =>
                 {
                     try
                     {
-                        string base64Img = ConvertPdfToCombinedImage(capturedPdfBytes, capturedDpi, capturedHost, capturedRequest);
+                        string base64Img = ConvertPdfToCombinedImage(pdfBytes, (float)dpi, host, request);
                         string mimeType = "image/png";
-                        ProviderAI.ProcessImage(capturedUrl, capturedModel, capturedApiKey,
-                            base64Img, mimeType, capturedPrompt, capturedTemperature,
-                            out string asyncResult, out string asyncResponse, capturedHost, capturedRequest);
-                        RequestTracker.Update(capturedHost, capturedIdentificator, asyncResult, asyncResponse);
+                        ProviderAI.ProcessImage(url, model, apiKey,
+                            base64Img, mimeType, prompt, temperature,
+                            out string asyncResult, out string asyncResponse, host, request);
+                        RequestTracker.Update(host, identificator, asyncResult, asyncResponse);
 
-                        if (!string.IsNullOrWhiteSpace(capturedResultCmd))
+                        if (!string.IsNullOrWhiteSpace(resultCmd))
                         {
-                            Tools.ExecuteResultCmd(capturedRequest, capturedHost, capturedResultCmd,
+                            Tools.ExecuteResultCmd(request, host, resultCmd,
                                 asyncResult, asyncResponse);
                         }
                     }
                     catch (Exception ex)
                     {
                         Log.WriteLog("GetTable", Log.MessageType.ERROR,
-                            $"Async processing error for identificator={capturedIdentificator}: {ex.ToString()}", capturedHost, capturedRequest);
-                        RequestTracker.Update(capturedHost, capturedIdentificator,
+                            $"Async processing error for identificator={identificator}: {ex.ToString()}", host, request);
+                        RequestTracker.Update(host, identificator,
                             "Error: " + ex.Message, null);
 
                         if (!string.IsNullOrWhiteSpace(errorCmd))
                         {
-                            Tools.ExecuteResultCmd(capturedRequest, capturedHost, errorCmd,
+                            Tools.ExecuteResultCmd(request, host, errorCmd,
                                 ex.Message, ex.StackTrace);
                         }
                         else
@@ -324,7 +312,7 @@ namespace e1_ai_documentsprocessing
 
                     row["Result"] = batchResult;
                     row["Response"] = batchResponse;
-                    row["Image"] = returnImage == true ? Convert.FromBase64String(combinedImage) : (object)DBNull.Value;
+                    row["Image"] = returnImage == true ? Convert.FromBase64String(combinedImage) : DBNull.Value;
                     row["ErrorMessage"] = DBNull.Value;
 
                     if (!string.IsNullOrWhiteSpace(rowResultCmd))
@@ -628,7 +616,7 @@ namespace e1_ai_documentsprocessing
             DataRow row = tab.NewRow();
             row["Result"] = result ?? string.Empty;
             row["Response"] = response ?? string.Empty;
-            row["Image"] = image != null ? (object)image : DBNull.Value;
+            row["Image"] = image != null ? image : DBNull.Value;
             tab.Rows.Add(row);
             return tab;
         }
