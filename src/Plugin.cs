@@ -40,9 +40,9 @@ namespace e1_ai_documentsprocessing
             ret.Add(new PluginProvider1
             {
                 PluginGIDModel = ProviderAI.PluginGIDModel,
-                PubName = "AIImageProcessing",
-                SysName = "e1_ai_imageprocessing_provider",
-                Description = "AI Image Processing via OpenAI-compatible API",
+                PubName = ProviderAI.PubName,
+                SysName = ProviderAI.SysName,
+                Description = ProviderAI.Description,
                 AvailableParams = ProviderAI.AvailableParams
             });
 
@@ -50,9 +50,9 @@ namespace e1_ai_documentsprocessing
             ret.Add(new PluginProvider1
             {
                 PluginGIDModel = ProviderPDF.PluginGIDModel,
-                PubName = "AIPDFProcessing",
-                SysName = "e1_ai_imageprocessing_pdf_provider",
-                Description = "AI PDF Processing - converts PDF pages to combined image, then analyzes via OpenAI-compatible API",
+                PubName = ProviderPDF.PubName,
+                SysName = ProviderPDF.SysName,
+                Description = ProviderPDF.Description,
                 AvailableParams = ProviderPDF.AvailableParams
             });
 
@@ -60,9 +60,9 @@ namespace e1_ai_documentsprocessing
             ret.Add(new PluginProvider1
             {
                 PluginGIDModel = ProviderChat.PluginGIDModel,
-                PubName = "AIChat",
-                SysName = "e1_ai_chat_provider",
-                Description = "AI Chat via OpenAI-compatible API",
+                PubName = ProviderChat.PubName,
+                SysName = ProviderChat.SysName,
+                Description = ProviderChat.Description,
                 AvailableParams = ProviderChat.AvailableParams
             });
 
